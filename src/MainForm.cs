@@ -966,7 +966,9 @@ namespace OnvifScanner
                 Uri uri;
                 if (!Uri.TryCreate(target, UriKind.Absolute, out uri)
                     || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)) return;
-                System.Diagnostics.Process.Start(target);
+                try { System.Diagnostics.Process.Start(target); }
+                // Mono on Linux does not hand a URL on to xdg-open by itself, so it is called by name.
+                catch (System.ComponentModel.Win32Exception) when (Environment.OSVersion.Platform == PlatformID.Unix) { System.Diagnostics.Process.Start("xdg-open", "\"" + target + "\""); }
             }
             catch { }
         }
