@@ -317,14 +317,17 @@ namespace OnvifScanner
         {
             try
             {
-                using (TcpClient client = new TcpClient(AddressFamily.InterNetwork))
+                using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
                 {
-                    IAsyncResult connect = client.BeginConnect(ip, Port, null, null);
-                    if (!connect.AsyncWaitHandle.WaitOne(ConnectTimeout)) return null;
-                    client.EndConnect(connect);
-                    client.ReceiveTimeout = ReadTimeout;
-                    client.SendTimeout = ReadTimeout;
-                    NetworkStream stream = client.GetStream();
+                    // A non-blocking connect waited on with Poll needs no pool thread, so every
+                    // probe gets its full ConnectTimeout however many run at once.
+                    socket.Blocking = false;
+                    try { socket.Connect(IPAddress.Parse(ip), Port); } catch (SocketException) { }
+                    if (!socket.Poll(ConnectTimeout * 1000, SelectMode.SelectWrite)) return null;
+                    socket.Blocking = true;
+                    socket.ReceiveTimeout = ReadTimeout;
+                    socket.SendTimeout = ReadTimeout;
+                    NetworkStream stream = new NetworkStream(socket);
                     byte[] request = Encoding.ASCII.GetBytes("GET / HTTP/1.0\r\nHost: " + ip + "\r\n\r\n");
                     stream.Write(request, 0, request.Length);
                     // The status line, the headers and the start of the body are enough to guess.
