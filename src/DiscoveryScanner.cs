@@ -100,12 +100,13 @@ namespace OnvifScanner
             {
                 foreach (IPAddress localAddress in localAddresses)
                 {
+                    UdpClient client = null;
                     try
                     {
                         // One socket per local IPv4 address, joined to the group on that
                         // interface, so probes leave from every selected interface. A socket that
-                        // fails to open is skipped.
-                        UdpClient client = new UdpClient(AddressFamily.InterNetwork);
+                        // fails to open is closed and skipped.
+                        client = new UdpClient(AddressFamily.InterNetwork);
                         client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                         client.Client.Bind(new IPEndPoint(localAddress, 0));
                         client.JoinMulticastGroup(MulticastAddress, localAddress);
@@ -115,7 +116,7 @@ namespace OnvifScanner
                         client.Client.ReceiveTimeout = 60;
                         clients.Add(client);
                     }
-                    catch { }
+                    catch { if (client != null) client.Close(); }
                 }
 
                 // Fallback on any interface. This block is outside the per-address catch, so a
@@ -123,12 +124,12 @@ namespace OnvifScanner
                 if (clients.Count == 0)
                 {
                     UdpClient client = new UdpClient(AddressFamily.InterNetwork);
+                    clients.Add(client);
                     client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                     client.Client.Bind(new IPEndPoint(IPAddress.Any, 0));
                     client.JoinMulticastGroup(MulticastAddress);
                     client.MulticastLoopback = false;
                     client.Client.ReceiveTimeout = 60;
-                    clients.Add(client);
                 }
 
                 Dictionary<string, DeviceInfo> seen = new Dictionary<string, DeviceInfo>();

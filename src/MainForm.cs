@@ -33,6 +33,10 @@ namespace OnvifScanner
         private readonly Label statusLabel;
         private readonly Label countLabel;
         private readonly System.Windows.Forms.Timer clock;
+        /// <summary>
+        /// Shared by every cell of the group rows.
+        /// </summary>
+        private readonly Font groupFont;
 
         private CancellationTokenSource cancellation;
         private List<Thread> workers;
@@ -64,6 +68,7 @@ namespace OnvifScanner
             statusLabel = new Label();
             countLabel = new Label();
             clock = new System.Windows.Forms.Timer();
+            groupFont = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold);
             workers = new List<Thread>();
 
             Text = "局域网摄像头扫描工具";
@@ -799,7 +804,7 @@ namespace OnvifScanner
                 row.Cells[i].Style.ForeColor = Color.FromArgb(15, 118, 110);
                 row.Cells[i].Style.SelectionBackColor = Color.FromArgb(204, 251, 241);
                 row.Cells[i].Style.SelectionForeColor = Color.FromArgb(15, 23, 42);
-                row.Cells[i].Style.Font = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold);
+                row.Cells[i].Style.Font = groupFont;
             }
             row.Cells[0].Value = "  " + title + "  （" + count + " 台）";
         }

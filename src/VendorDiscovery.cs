@@ -57,9 +57,10 @@ namespace OnvifScanner
             {
                 foreach (IPAddress localAddress in LocalAddresses(interfaceAddress))
                 {
+                    UdpClient client = null;
                     try
                     {
-                        UdpClient client = new UdpClient(AddressFamily.InterNetwork);
+                        client = new UdpClient(AddressFamily.InterNetwork);
                         client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                         client.Client.Bind(new IPEndPoint(localAddress, 0));
                         // The Broadcast option must be set, or sends to IPAddress.Broadcast fail.
@@ -71,7 +72,7 @@ namespace OnvifScanner
                         client.Client.ReceiveTimeout = 70;
                         clients.Add(client);
                     }
-                    catch { }
+                    catch { if (client != null) client.Close(); }
                 }
 
                 // If every socket failed, this loop still waits out the timeout with nothing to
