@@ -103,8 +103,7 @@ namespace OnvifScanner
         public static string NormalizeMac(string value)
         {
             if (String.IsNullOrEmpty(value)) return "";
-            string hex = value.Trim().ToUpperInvariant().Replace("-", ":").Replace(".", ":");
-            return hex;
+            return value.Trim().ToUpperInvariant().Replace("-", ":").Replace(".", ":");
         }
 
         /// <summary>

@@ -183,7 +183,6 @@ namespace OnvifScanner
                 string model = Value(node, "DeviceType");
                 string name = Value(node, "DeviceDescription");
                 string displayName = String.IsNullOrEmpty(name) ? model : name;
-                string displayModel = model;
                 string serial = Value(node, "DeviceSN");
                 string mac = CameraProfiles.NormalizeMac(Value(node, "MAC"));
                 // A missing, non-numeric, zero or negative HttpPort becomes 80.
@@ -192,7 +191,7 @@ namespace OnvifScanner
                 device.Ip = ip;
                 device.Port = httpPort;
                 device.Name = String.IsNullOrEmpty(displayName) ? "HIKVISION 设备" : displayName;
-                device.Model = displayModel;
+                device.Model = model;
                 device.Serial = serial;
                 device.Mac = mac;
                 device.Brand = CameraProfiles.Hikvision;
