@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -507,16 +509,16 @@ namespace OnvifScanner
             all.Display = "全部网卡（自动）";
             all.Address = "";
             interfaceBox.Items.Add(all);
-            var seen = new HashSet<string>();
+            HashSet<string> seen = new HashSet<string>();
             try
             {
-                foreach (var network in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
+                foreach (NetworkInterface network in NetworkInterface.GetAllNetworkInterfaces())
                 {
-                    if (network.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up) continue;
-                    if (network.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback) continue;
-                    foreach (System.Net.NetworkInformation.UnicastIPAddressInformation unicast in network.GetIPProperties().UnicastAddresses)
+                    if (network.OperationalStatus != OperationalStatus.Up) continue;
+                    if (network.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
+                    foreach (UnicastIPAddressInformation unicast in network.GetIPProperties().UnicastAddresses)
                     {
-                        if (unicast.Address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) continue;
+                        if (unicast.Address.AddressFamily != AddressFamily.InterNetwork) continue;
                         string address = unicast.Address.ToString();
                         if (!seen.Add(address)) continue;
                         InterfaceOption item = new InterfaceOption();
