@@ -334,7 +334,7 @@ namespace OnvifScanner
             brandFilter.ForeColor = Color.FromArgb(15, 23, 42);
             // These strings are compared directly with device.Brand, and environment values must
             // match them exactly.
-            brandFilter.Items.AddRange(new object[] { "全部品牌", "海康威视", "大华", "宇视", "天视通", "中维世纪", "天地伟业", "通用 ONVIF" });
+            brandFilter.Items.AddRange(new object[] { "全部品牌", CameraProfiles.Hikvision, CameraProfiles.Dahua, CameraProfiles.Uniview, CameraProfiles.TVT, CameraProfiles.Jovision, CameraProfiles.Tiandy, CameraProfiles.Generic });
             brandFilter.SelectedIndex = 0;
             filterBar.Controls.Add(brandFilter);
 
@@ -582,8 +582,8 @@ namespace OnvifScanner
                 // s. With the default 4 s these are 15 and 6; with 10 s they are 15 and 10.
                 workers.Add(NewWorker("HTTP 指纹", () => httpScanner.Scan(Math.Max(timeout, 15), address, report, token)));
             }
-            workers.Add(NewWorker("宇视 SDK", () => NativeDiscovery.Scan("uniview", "UNVDiscovery.exe", "宇视", "宇视 SDK", Math.Max(timeout, 6), report, token)));
-            workers.Add(NewWorker("中维 SDK", () => NativeDiscovery.Scan("jovision", "JovisionDiscovery.exe", "中维世纪", "中维 SDK", Math.Max(timeout, 6), report, token)));
+            workers.Add(NewWorker("宇视 SDK", () => NativeDiscovery.Scan("uniview", "UNVDiscovery.exe", CameraProfiles.Uniview, "宇视 SDK", Math.Max(timeout, 6), report, token)));
+            workers.Add(NewWorker("中维 SDK", () => NativeDiscovery.Scan("jovision", "JovisionDiscovery.exe", CameraProfiles.Jovision, "中维 SDK", Math.Max(timeout, 6), report, token)));
             // FinishScan is posted only after every worker has returned, so the controls stay
             // locked until the slowest scanner has observed the token or run out its own time. The
             // thread reads the workers field, which is refilled just above; the scanning guard
@@ -651,7 +651,7 @@ namespace OnvifScanner
             else
             {
                 // 合并时把型号、序列号、MAC 等字段补进同一行，别把型号信息丢掉。
-                if (!string.IsNullOrEmpty(device.Brand) && (string.IsNullOrEmpty(existing.Brand) || existing.Brand == "通用 ONVIF")) existing.Brand = device.Brand;
+                if (!string.IsNullOrEmpty(device.Brand) && (string.IsNullOrEmpty(existing.Brand) || existing.Brand == CameraProfiles.Generic)) existing.Brand = device.Brand;
                 if (!string.IsNullOrEmpty(device.Name) && (string.IsNullOrEmpty(existing.Name) || existing.Name == "ONVIF 设备")) existing.Name = device.Name;
                 if (string.IsNullOrEmpty(existing.Model) && !string.IsNullOrEmpty(device.Model)) existing.Model = device.Model;
                 if (string.IsNullOrEmpty(existing.Serial) && !string.IsNullOrEmpty(device.Serial)) existing.Serial = device.Serial;
